@@ -155,6 +155,7 @@ namespace MGS
                     }
                 }
                 while (count > 0);
+                respMap.Close();
             }
             catch (Exception)
             {
