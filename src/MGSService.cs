@@ -222,6 +222,7 @@ namespace MGS
             // manager expects a prompt reply.
             thread = new Thread(Run);			//Start the run thread
             thread.Name = "MgStatus";
+            thread.IsBackground = true;
 			thread.Start(this);
         }
         private void PsKillMG()
