@@ -11,7 +11,8 @@ namespace System.ServiceProcess
 {
     public class ServiceController
     {
-        private string commandLine;
+        // The executable, then its arguments where there are any.
+        private string[] command;
 
         public string DisplayName { get; private set; }
 
@@ -25,13 +26,13 @@ namespace System.ServiceProcess
         {
             return File.ReadAllLines("services.txt")
                 .Select(line => line.Split('|'))
-                .Select(fields => new ServiceController { DisplayName = fields[0], commandLine = fields[1] })
+                .Select(fields => new ServiceController { DisplayName = fields[0], command = fields[1].Split(new[] { ' ' }, 2) })
                 .ToArray();
         }
 
         public void Start()
         {
-            StartStopDaemon("--start --background --make-pidfile --chdir \"" + Directory.GetCurrentDirectory() + "\" -- " + commandLine.Split(new[] { ' ' }, 2).ElementAtOrDefault(1));
+            StartStopDaemon("--start --background --make-pidfile --chdir \"" + Directory.GetCurrentDirectory() + "\" -- " + command.ElementAtOrDefault(1));
         }
 
         public void Stop()
@@ -41,7 +42,7 @@ namespace System.ServiceProcess
 
         private int StartStopDaemon(string arguments)
         {
-            string options = "--pidfile \"" + Path.GetFullPath(DisplayName + ".pid") + "\" --exec " + commandLine.Split(' ')[0] + " ";
+            string options = "--pidfile \"" + Path.GetFullPath(DisplayName + ".pid") + "\" --exec " + command[0] + " ";
             Process proc = Process.Start(new ProcessStartInfo("start-stop-daemon", options + arguments) { UseShellExecute = false });
             proc.WaitForExit();
             return proc.ExitCode;
