@@ -47,6 +47,7 @@ namespace MGS
         {
             ServiceController mgService = null;
             int stopRetryCount = 0;    //This is to keep track of the number of times that it's retried to stop the service
+            int startRetryCount = 0;    //This is to keep track of the number of times that it's polled for the service to start
             string mgS = "";    
 
 
@@ -114,14 +115,16 @@ namespace MGS
             if (mgS == "Stopped")
             {
                 mgService.Start();
-                // Keeps polling until "Running" with no retry limit.
+                // Polls until "Running", at most 10 times, so a service that stays stopped is
+                // started again on the next check.
                 do
                 {
                     Thread.Sleep(1000);
                     mgService = GetMapGuideService();
                     mgS = mgService.Status.ToString();
                     currentMgStatus = currentMgStatus + "\r\n" + mgS; 
-                } while (mgS != "Running");
+                    startRetryCount++;
+                } while (mgS != "Running" && startRetryCount != 10);
                 currentMgStatus = currentMgStatus + "\r\nWaiting for MapGuide to warm up";
                 // startTime is in milliseconds, for example 60 in the config gives 60000.
                 System.Threading.Thread.Sleep(this.startTime);

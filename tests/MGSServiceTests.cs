@@ -117,6 +117,15 @@ namespace MGS.Tests
             Assert.Equal(1, Count(Log, "Killing"));
         }
 
+        [Fact]
+        public void ServerThatStaysStoppedIsStartedAgainAtTheNextCheck()
+        {
+            Setup();
+            File.Delete(Path.Combine(folder, "lighttpd.conf"));
+            StartMgs();
+            WaitFor(log => Count(log, "Killing lighttpd and restarting!\r\nStopped\r\n") == 2);
+        }
+
         [Theory]
         [InlineData("true")]
         [InlineData("false")]
