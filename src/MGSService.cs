@@ -154,7 +154,7 @@ namespace MGS
                     if (count != 0)
                     {
 
-                        sb.Append(buf);
+                        sb.Append(Encoding.UTF8.GetString(buf, 0, count));
                     }
                 }
                 while (count > 0);
